@@ -1,0 +1,1 @@
+namespace FavoForge.Core{internal sealed class LoadedProject{public ProjectData Project{get;set;}public bool IsProject{get;set;}public string Fingerprint{get;set;}}internal sealed class SaveResult{public string Fingerprint{get;set;}public string Warning{get;set;}}}
