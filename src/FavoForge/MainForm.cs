@@ -802,7 +802,7 @@ namespace FavoForge
                 // The tree group's right margin is reduced by the scrollbar width when the action
                 // column needs one, so the total width stays the same either way. 26 px is scaled
                 // from 96 DPI.
-                treeGroup.Margin = new Padding(0, 0, 26 * DeviceDpi / 96 + (needsVerticalScrollbar ? 0 : scrollbar), 0);
+                treeGroup.Margin = new Padding(0, 0, (int)(26 * CurrentAutoScaleDimensions.Width / 96) + (needsVerticalScrollbar ? 0 : scrollbar), 0);
             };
             treeLayout.Controls.Add(tree, 0, 0);
             treeLayout.Controls.Add(itemActions, 1, 0);
