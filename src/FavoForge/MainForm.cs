@@ -378,7 +378,7 @@ namespace FavoForge
                 dialog.Filter = importHtml ? "Browser bookmarks HTML (*.html;*.htm)|*.html;*.htm" : "JSON files (*.json)|*.json";
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 LoadedProject loaded = importHtml
-                    ? new LoadedProject { Project = HtmlBookmarkReader.Read(File.ReadAllText(dialog.FileName)) }
+                    ? new LoadedProject { Project = ProjectStore.LoadHtml(dialog.FileName) }
                     : ProjectStore.Load(dialog.FileName, importPolicy);
                 // Only a real project file becomes the current path. Imported policy JSON or HTML
                 // opens as untitled and dirty, so it must be saved as a project.
@@ -429,10 +429,10 @@ namespace FavoForge
                 dialog.Filter = "Backup versions (version-*.json)|version-*.json";
                 dialog.InitialDirectory = versions;
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                LoadedProject restored = ProjectStore.Load(dialog.FileName, false);
+                ProjectData restored = ProjectStore.LoadBackup(dialog.FileName, projectPath);
                 // Loading resets checks and clears dirty, so MarkDirty after it leaves the restore
                 // unsaved until the user saves.
-                SetProjectTree(restored.Project);
+                SetProjectTree(restored);
                 MarkDirty();
                 status.Text = "Previous version loaded. Review it, then Save to commit the restore.";
             }
