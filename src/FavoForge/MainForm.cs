@@ -584,13 +584,15 @@ namespace FavoForge
             {
                 AddDestination(rootNode, node, picker.Nodes);
                 picker.ExpandAll();
-                move.Click += (_, __) => { if (picker.SelectedNode != null) dialog.DialogResult = DialogResult.OK; };
+                // The choice is read while the picker is open: Mono clears its selection when the
+                // dialog closes.
+                TreeNode target = null;
+                move.Click += (_, __) => { if (picker.SelectedNode != null) { target = (TreeNode)picker.SelectedNode.Tag; dialog.DialogResult = DialogResult.OK; } };
                 buttons.Controls.Add(move);
                 dialog.Controls.Add(picker);
                 dialog.Controls.Add(buttons);
                 dialog.AcceptButton = move;
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                TreeNode target = (TreeNode)picker.SelectedNode.Tag;
                 TreeNode oldParent = node.Parent;
                 int oldIndex = node.Index;
                 // Moving to the current parent does nothing.
