@@ -47,13 +47,13 @@ namespace FavoForge.Tests
         public TreeView Tree { get { return Find<TreeView>("FavoritesTree"); } }
         public TreeNode Root { get { return Tree.Nodes[0]; } }
         public string Preview { get { return Find<TextBox>("JsonPreview").Text; } }
-        public string Status { get { return ((StatusStrip)Form.Controls.Find("MainStatusStrip", true)[0]).Items[0].Text; } }
-        public string FilePath(string name) { return System.IO.Path.Combine(Folder, name); }
+        public string Status { get { return Find<StatusStrip>("MainStatusStrip").Items[0].Text; } }
+        public string FilePath(string name) { return Path.Combine(Folder, name); }
 
         /// <summary>Clicks a button and answers each dialog it opens in turn; returns their messages.</summary>
         public List<string> Click(string button, params Action<Form>[] answers) { return Dialogs.Answer(() => Find<Button>(button).PerformClick(), answers); }
 
-        public string Usage { get { return ((StatusStrip)Form.Controls.Find("MainStatusStrip", true)[0]).Items["FolderUsage"].Text; } }
+        public string Usage { get { return Find<StatusStrip>("MainStatusStrip").Items["FolderUsage"].Text; } }
         public void Select(TreeNode node) { Tree.SelectedNode = node; }
 
         /// <summary>Adds a folder, or a link when a URL is given, inside the parent and names it.</summary>
@@ -67,9 +67,9 @@ namespace FavoForge.Tests
         }
 
         /// <summary>Writes a project file and opens it with the Open command.</summary>
-        public string Open(ProjectData project, string name = "Team.favoforge.json")
+        public string Open(ProjectData project)
         {
-            string path = FilePath(name);
+            string path = FilePath("Team.favoforge.json");
             File.WriteAllText(path, JsonCodec.WriteProject(project));
             Click("OpenButton", Dialogs.PickFile(path));
             return path;
