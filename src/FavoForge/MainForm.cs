@@ -380,12 +380,14 @@ namespace FavoForge
                 LoadedProject loaded = importHtml
                     ? new LoadedProject { Project = ProjectStore.LoadHtml(dialog.FileName) }
                     : ProjectStore.Load(dialog.FileName, importPolicy);
+                SetProjectTree(loaded.Project);
                 // Only a real project file becomes the current path. Imported policy JSON or HTML
-                // opens as untitled and dirty, so it must be saved as a project.
+                // opens as untitled and dirty, so it must be saved as a project. Assigned after
+                // the tree is set, so a rejected tree keeps the previous path and state.
                 projectPath = loaded.IsProject ? Path.GetFullPath(dialog.FileName) : "";
                 projectFingerprint = loaded.IsProject ? loaded.Fingerprint : "";
                 dirty = !loaded.IsProject;
-                SetProjectTree(loaded.Project);
+                UpdateView();
             }
         }
 
