@@ -43,9 +43,9 @@ namespace FavoForge.Core
                 // The root name keeps this default when the policy has no toplevel_name entry.
                 // Every entry that is not the toplevel_name object is read as a favorite, in its
                 // original order.
-                string root2="Managed favorites"; bool sawRoot=false; var children=new List<object>();
-                foreach(var entry in policySource) { var dictionary=RequireObject(entry); if(dictionary.ContainsKey("toplevel_name")) { if(sawRoot||dictionary.Count!=1||!(dictionary["toplevel_name"] is string))throw new FormatException("Only one toplevel_name object is allowed, without other properties."); sawRoot=true; root2=(string)dictionary["toplevel_name"]; } else children.Add(dictionary); }
-                data=new ProjectData(root2,ReadItems(children.ToArray(),0,ref items));
+                string rootName="Managed favorites"; bool sawRoot=false; var children=new List<object>();
+                foreach(var entry in policySource) { var dictionary=RequireObject(entry); if(dictionary.ContainsKey("toplevel_name")) { if(sawRoot||dictionary.Count!=1||!(dictionary["toplevel_name"] is string))throw new FormatException("Only one toplevel_name object is allowed, without other properties."); sawRoot=true; rootName=(string)dictionary["toplevel_name"]; } else children.Add(dictionary); }
+                data=new ProjectData(rootName,ReadItems(children.ToArray(),0,ref items));
             } else {
                 if(policyOnly)throw new FormatException("Expected a browser favorites JSON array or Firefox ManagedBookmarks policies.json.");
                 var project=RequireObject(parsed);
@@ -108,12 +108,12 @@ namespace FavoForge.Core
         /// </summary>
         private static string PrettyPrint(string json)
         {
-            var sb=new StringBuilder(json.Length*2); int indent=0; bool string_=false; bool escape=false;
+            var sb=new StringBuilder(json.Length*2); int indent=0; bool inString=false; bool escape=false;
             // Inside a string every character is copied as is. The escape flag makes sure an
             // escaped quote does not end the string.
-            for(int i=0;i<json.Length;i++) { char character=json[i]; if(string_) { sb.Append(character); if(escape)escape=false; else if(character=='\\')escape=true; else if(character=='"')string_=false; continue; }
+            for(int i=0;i<json.Length;i++) { char character=json[i]; if(inString) { sb.Append(character); if(escape)escape=false; else if(character=='\\')escape=true; else if(character=='"')inString=false; continue; }
                 // An empty [] or {} is written on one line and the indent level is not changed.
-                switch(character) { case '"':string_=true;sb.Append(character);break; case '[':case '{': sb.Append(character); if(i+1<json.Length&&(json[i+1]==']'||json[i+1]=='}')) sb.Append(json[++i]); else { indent++;sb.AppendLine();sb.Append(' ',indent*2);} break;
+                switch(character) { case '"':inString=true;sb.Append(character);break; case '[':case '{': sb.Append(character); if(i+1<json.Length&&(json[i+1]==']'||json[i+1]=='}')) sb.Append(json[++i]); else { indent++;sb.AppendLine();sb.Append(' ',indent*2);} break;
                     case ']':case '}': indent--;sb.AppendLine();sb.Append(' ',indent*2);sb.Append(character);break; case ',': sb.Append(character);sb.AppendLine();sb.Append(' ',indent*2);break;
                     case ':':sb.Append(": ");break; default:if(!char.IsWhiteSpace(character))sb.Append(character);break; } }
             return sb.ToString();

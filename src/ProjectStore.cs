@@ -46,7 +46,7 @@ namespace FavoForge.Core {
   /// Hashes the raw bytes rather than the decoded text, so the value matches Fingerprint(path) for
   /// an unchanged file.
   /// </summary>
-  public static LoadedProject Load(string path,bool policyOnly=false){var bytes=ReadInput(path);var text=DecodeInput(bytes);bool is_project;var data=JsonCodec.Read(text,policyOnly,out is_project);return new LoadedProject{Project=data,IsProject=is_project,Fingerprint=Hash(bytes)};}
+  public static LoadedProject Load(string path,bool policyOnly=false){var bytes=ReadInput(path);var text=DecodeInput(bytes);bool isProject;var data=JsonCodec.Read(text,policyOnly,out isProject);return new LoadedProject{Project=data,IsProject=isProject,Fingerprint=Hash(bytes)};}
   public static ProjectData LoadHtml(string path){return HtmlBookmarkReader.Read(DecodeInput(ReadInput(path)));}
   /// <summary>
   /// The backup must sit directly in the project's ".backups" folder; paths are compared
