@@ -85,9 +85,9 @@ namespace FavoForge.Core {
         File.Replace(temp,full,backup);
        }
       }
-      // Names sort newest first, so Skip(20) keeps the twenty newest. Cleanup errors only set a
-      // warning because the save has already succeeded.
-      if(keepBackup&&Directory.Exists(backups))try{foreach(var old in Directory.GetFiles(backups,"version-*.json").OrderByDescending(value=>Path.GetFileName(value),StringComparer.Ordinal).Skip(20))File.Delete(old);}catch(IOException ex){result.Warning="Project saved, but old backups could not be removed: "+ex.Message;}catch(UnauthorizedAccessException ex){result.Warning="Project saved, but old backups could not be removed: "+ex.Message;}
+      // Names sort newest first, so Skip keeps the newest BackupRetention (twenty). Cleanup errors
+      // only set a warning because the save has already succeeded.
+      if(keepBackup&&Directory.Exists(backups))try{foreach(var old in Directory.GetFiles(backups,"version-*.json").OrderByDescending(value=>Path.GetFileName(value),StringComparer.Ordinal).Skip(FavoriteRules.BackupRetention))File.Delete(old);}catch(IOException ex){result.Warning="Project saved, but old backups could not be removed: "+ex.Message;}catch(UnauthorizedAccessException ex){result.Warning="Project saved, but old backups could not be removed: "+ex.Message;}
      }
     }
     finally{if(tempCreated&&File.Exists(temp))File.Delete(temp);}

@@ -186,10 +186,10 @@ namespace FavoForge
             int urls = parent.Nodes.Count - subfolders;
             // The limits 3 levels and 12 subfolders match the checks in AddItem. The status turns
             // amber once either is reached.
-            folderUsage.Text = "Folder level " + parent.Level + " / " + 3 + " | " +
-                "Subfolders " + subfolders + " / " + 12 + " | URLs " + urls;
+            folderUsage.Text = "Folder level " + parent.Level + " / " + FavoriteRules.MaxFolderDepth + " | " +
+                "Subfolders " + subfolders + " / " + FavoriteRules.MaxSubfolders + " | URLs " + urls;
             folderUsage.ToolTipText = "Usage for '" + parent.Text + "'. Root is level 0; only direct subfolders and URLs are counted.";
-            folderUsage.ForeColor = parent.Level == 3 || subfolders == 12
+            folderUsage.ForeColor = parent.Level == FavoriteRules.MaxFolderDepth || subfolders == FavoriteRules.MaxSubfolders
                 ? Color.FromArgb(160, 92, 0)
                 : Accent;
         }
@@ -463,10 +463,10 @@ namespace FavoForge
                 // Root is level 0, so a new folder under a level-3 parent would exceed the
                 // three-level limit. Example: root(0) > A(1) > B(2) > C(3) allows no further
                 // folder under C.
-                if (parent.Level >= 3)
+                if (parent.Level >= FavoriteRules.MaxFolderDepth)
                     throw new InvalidOperationException("The maximum of 3 folder levels has been reached.");
                 // Only direct subfolders count toward the 12 limit. Links are unlimited.
-                if (parent.Nodes.Cast<TreeNode>().Count(node => ((FavoriteItem)node.Tag).IsFolder) >= 12)
+                if (parent.Nodes.Cast<TreeNode>().Count(node => ((FavoriteItem)node.Tag).IsFolder) >= FavoriteRules.MaxSubfolders)
                     throw new InvalidOperationException("This folder already contains 12 direct subfolders.");
             }
             TreeNode node = CreateNode(folder ? FavoriteItem.Folder("New folder", null) : FavoriteItem.Link("New link", "https://example.com"));
