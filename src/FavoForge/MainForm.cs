@@ -711,11 +711,11 @@ namespace FavoForge
             Button helpButton = new Button { Name = "HelpButton", Text = "Help", Size = new Size(104, 32), Location = new Point(132, 14), FlatStyle = FlatStyle.Flat, BackColor = HeaderColor, ForeColor = Color.White };
             helpButton.FlatAppearance.BorderColor = Color.FromArgb(105, 130, 149);
             helpButton.Click += (_, __) => ShowHelp();
-            const string website = "Copyright ©2026 Teltavex";
+            const string copyright = "Copyright ©2026 Teltavex";
             LinkLabel websiteLink = new LinkLabel
             {
                 Name = "WebsiteLink",
-                Text = website,
+                Text = copyright,
                 Location = new Point(0, 62),
                 Size = new Size(236, 18),
                 TextAlign = ContentAlignment.MiddleRight,
@@ -728,7 +728,7 @@ namespace FavoForge
             websiteLink.Links.Clear();
             // Only the "Teltavex" part of the label is clickable, and it opens the address in the
             // link data.
-            websiteLink.Links.Add(website.IndexOf("Teltavex", StringComparison.Ordinal), "Teltavex".Length, "https://teltavex.example/");
+            websiteLink.Links.Add(copyright.IndexOf("Teltavex", StringComparison.Ordinal), "Teltavex".Length, "https://teltavex.example/");
             websiteLink.AccessibleDescription = "Visit the Teltavex website in your default browser.";
             websiteLink.LinkClicked += (_, args) => OpenWebsite((string)args.Link.LinkData);
             headerActions.Controls.AddRange(new Control[] { helpButton, websiteLink });
